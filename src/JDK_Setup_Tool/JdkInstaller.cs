@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -13,8 +14,8 @@ namespace JDK_Setup_Tool
 {
     internal sealed class JdkInstaller
     {
-        private const string HuaweiOpenJdkRoot = "https://mirrors.huaweicloud.com/openjdk/";
-        private const string TunaAdoptium8WindowsX64Directory = "https://mirrors.tuna.tsinghua.edu.cn/Adoptium/8/jdk/x64/windows/";
+        private static readonly string HuaweiOpenJdkRoot = ConfigurationManager.AppSettings["HuaweiOpenJdkRoot"] ?? "https://mirrors.huaweicloud.com/openjdk/";
+        private static readonly string TunaAdoptium8WindowsX64Directory = ConfigurationManager.AppSettings["TunaAdoptium8WindowsX64Directory"] ?? "https://mirrors.tuna.tsinghua.edu.cn/Adoptium/8/jdk/x64/windows/";
         private const string UserAgent = "JDK Setup Tool/1.0";
 
         public async Task<InstallResult> InstallAsync(int majorVersion, IProgress<InstallProgress> progress)
@@ -216,7 +217,7 @@ namespace JDK_Setup_Tool
                 .Where(href => IsVersionDirectoryForMajor(href, majorVersion))
                 .Select(href => new Uri(new Uri(HuaweiOpenJdkRoot), href).AbsoluteUri)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .OrderByDescending(url => new VersionSortKey(Path.GetFileName(new Uri(url).LocalPath)))
+                .OrderByDescending(url => new VersionSortKey(Path.GetFileName(new Uri(url).LocalPath.TrimEnd('/'))))
                 .ToList();
         }
 

@@ -15,6 +15,7 @@ namespace JDK_Setup_Tool.Tests
 
         public StandInServerFixture()
         {
+            string java = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "java.exe");
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "server.py")))
             {
@@ -24,7 +25,7 @@ namespace JDK_Setup_Tool.Tests
             server = Process.Start(new ProcessStartInfo
             {
                 FileName = "python3",
-                Arguments = "\"" + Path.Combine(root, "stubs", "server.py") + "\" --port " + Port,
+                Arguments = "\"" + Path.Combine(root, "stubs", "server.py") + "\" --port " + Port + " --java \"" + java + "\"",
                 UseShellExecute = false
             });
 
