@@ -9,6 +9,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 
 namespace JDK_Setup_Tool
 {
@@ -322,7 +323,12 @@ namespace JDK_Setup_Tool
             Environment.SetEnvironmentVariable("JAVA_HOME", normalizedJdkHome, EnvironmentVariableTarget.User);
             Environment.SetEnvironmentVariable("JAVA_HOME", normalizedJdkHome, EnvironmentVariableTarget.Process);
 
-            string rawUserPath = Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.User) ?? string.Empty;
+            string rawUserPath;
+            using (RegistryKey environmentKey = Registry.CurrentUser.CreateSubKey("Environment"))
+            {
+                rawUserPath = (string)environmentKey.GetValue("Path", string.Empty, RegistryValueOptions.DoNotExpandEnvironmentNames);
+            }
+
             List<string> paths = rawUserPath
                 .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(item => item.Trim())
@@ -336,7 +342,10 @@ namespace JDK_Setup_Tool
             if (!exists)
             {
                 paths.Insert(0, javaHomeBin);
-                Environment.SetEnvironmentVariable("Path", string.Join(";", paths.ToArray()), EnvironmentVariableTarget.User);
+                using (RegistryKey environmentKey = Registry.CurrentUser.CreateSubKey("Environment"))
+                {
+                    environmentKey.SetValue("Path", string.Join(";", paths.ToArray()), RegistryValueKind.ExpandString);
+                }
             }
 
             string currentProcessPath = Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Process) ?? string.Empty;

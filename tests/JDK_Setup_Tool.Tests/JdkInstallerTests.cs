@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using Xunit;
 
 namespace JDK_Setup_Tool.Tests
@@ -15,6 +16,8 @@ namespace JDK_Setup_Tool.Tests
         private static readonly string[] RedirectedVariables = { "XDG_DATA_HOME", "JAVA_HOME", "Path" };
 
         private readonly Dictionary<string, string> savedVariables;
+        private readonly object savedUserPath;
+        private readonly RegistryValueKind savedUserPathKind;
         private readonly string scratch;
 
         public JdkInstallerTests()
@@ -22,6 +25,14 @@ namespace JDK_Setup_Tool.Tests
             savedVariables = RedirectedVariables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
             scratch = Path.Combine(Path.GetTempPath(), "jdk-setup-tool-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(scratch, "data"));
+
+            // Mono keeps the user registry under HOME, which it also reads once per process: the test puts back what it found.
+            using (RegistryKey environmentKey = Registry.CurrentUser.CreateSubKey("Environment"))
+            {
+                savedUserPath = environmentKey.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                savedUserPathKind = savedUserPath == null ? RegistryValueKind.ExpandString : environmentKey.GetValueKind("Path");
+                environmentKey.SetValue("Path", @"%USERPROFILE%\tools", RegistryValueKind.ExpandString);
+            }
         }
 
         public void Dispose()
@@ -29,6 +40,18 @@ namespace JDK_Setup_Tool.Tests
             foreach (KeyValuePair<string, string> variable in savedVariables)
             {
                 Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            }
+
+            using (RegistryKey environmentKey = Registry.CurrentUser.CreateSubKey("Environment"))
+            {
+                if (savedUserPath == null)
+                {
+                    environmentKey.DeleteValue("Path", false);
+                }
+                else
+                {
+                    environmentKey.SetValue("Path", savedUserPath, savedUserPathKind);
+                }
             }
 
             Directory.Delete(scratch, true);
@@ -46,6 +69,11 @@ namespace JDK_Setup_Tool.Tests
             Assert.Equal("openjdk version \"17.0.2\"", result.JavaVersion);
             Assert.Equal(result.InstallDirectory, Environment.GetEnvironmentVariable("JAVA_HOME"));
             Assert.Equal(100, progress.Reports.Last().Percent);
+            using (RegistryKey environmentKey = Registry.CurrentUser.OpenSubKey("Environment"))
+            {
+                Assert.Equal(RegistryValueKind.ExpandString, environmentKey.GetValueKind("Path"));
+                Assert.Equal(@"%JAVA_HOME%\bin;%USERPROFILE%\tools", environmentKey.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+            }
         }
 
         [Fact]
